@@ -1,3 +1,4 @@
+using System.IO;
 using Goaheadinator.Models;
 
 namespace Goaheadinator.Services;
@@ -163,7 +164,7 @@ public sealed class PresenterSessionState
 
         foreach (var detectedPhrase in analysis.Events.OrderBy(item => item.Timestamp))
         {
-            var category = detectedPhrase.Category is DisfluencyCategory.Disfluency or DisfluencyCategory.HabitPhrase
+            var category = detectedPhrase.Category is DisfluencyCategory.GoAhead or DisfluencyCategory.HabitPhrase
                 ? PhraseCategory.HabitPhrase
                 : PhraseCategory.Disfluency;
             // Phrase text is matched to the tracked list ignoring case, and an unmatched phrase
