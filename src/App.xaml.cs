@@ -1,13 +1,126 @@
 using System.Windows;
+using Goaheadinator.Models;
+using Goaheadinator.Services;
 
 namespace Goaheadinator;
 
+/// <summary>
+/// The one place that creates the program's parts and connects them.
+/// </summary>
 public partial class App : Application
 {
+    private readonly PresenterSessionState _sessionState = new();
+    private readonly EcgBeepPlayer _beepPlayer = new();
+    private readonly GoAheadRecognitionService _recognitionService;
+    private MainWindow _mainWindow = null!;
+    private CompanionStatusWindow _companionWindow = null!;
+    private WindowState _mainWindowRestoreState = WindowState.Normal;
+
+    public App()
+    {
+        _recognitionService = new GoAheadRecognitionService(_sessionState);
+    }
+
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        MainWindow = new MainWindow();
-        MainWindow.Show();
+
+        _mainWindow = new MainWindow(_sessionState, ToggleListening);
+        MainWindow = _mainWindow;
+        _companionWindow = new CompanionStatusWindow(
+            _sessionState,
+            RestoreMainWindow,
+            ToggleListening,
+            _sessionState.ResetSession,
+            Shutdown);
+
+        _recognitionService.ListeningStateChanged += RecognitionService_ListeningStateChanged;
+        _recognitionService.PhraseDetected += RecognitionService_PhraseDetected;
+        _recognitionService.RecognitionError += RecognitionService_RecognitionError;
+        _mainWindow.StateChanged += MainWindow_StateChanged;
+
+        _mainWindow.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _recognitionService.Dispose();
+        _beepPlayer.Dispose();
+        base.OnExit(e);
+    }
+
+    private void ToggleListening()
+    {
+        if (_recognitionService.IsListening)
+        {
+            _recognitionService.Stop();
+        }
+        else
+        {
+            _recognitionService.Start();
+        }
+    }
+
+    // The recognition service raises its events from other threads too, so each is handled on the
+    // UI thread.
+    private void RecognitionService_ListeningStateChanged(object? sender, EventArgs e)
+    {
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (_recognitionService.IsListening)
+            {
+                _sessionState.StartMonitoring();
+            }
+            else
+            {
+                _sessionState.StopMonitoring();
+            }
+        });
+    }
+
+    private void RecognitionService_PhraseDetected(object? sender, PhraseDetectedEventArgs e)
+    {
+        Dispatcher.BeginInvoke(() =>
+        {
+            _sessionState.AddDetection(new DetectionEvent(
+                e.Phrase,
+                e.Timestamp,
+                intensity: e.Intensity,
+                thresholdDb: 0,
+                confidence: e.Confidence));
+            if (_sessionState.Settings.BeepOnDetection)
+            {
+                _beepPlayer.Play();
+            }
+        });
+    }
+
+    private void RecognitionService_RecognitionError(object? sender, RecognitionErrorEventArgs e)
+    {
+        Dispatcher.BeginInvoke(() => ThemedMessageDialog.ShowMessage(_mainWindow, "Microphone recognition", e.Message));
+    }
+
+    /// <summary>
+    /// Minimizing hands the desktop to the companion widget; any other state is the one a restore
+    /// returns to.
+    /// </summary>
+    private void MainWindow_StateChanged(object? sender, EventArgs e)
+    {
+        if (_mainWindow.WindowState != WindowState.Minimized)
+        {
+            _mainWindowRestoreState = _mainWindow.WindowState;
+            return;
+        }
+
+        _mainWindow.Hide();
+        _companionWindow.ShowCompanion();
+    }
+
+    private void RestoreMainWindow()
+    {
+        _mainWindow.Show();
+        _mainWindow.WindowState = _mainWindowRestoreState;
+        _mainWindow.Activate();
+        _companionWindow.HideCompanion();
     }
 }
