@@ -25,7 +25,10 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        _mainWindow = new MainWindow(_sessionState, ToggleListening);
+        _mainWindow = new MainWindow(
+            _sessionState,
+            ToggleListening,
+            new RecordingAnalysisService(new FfmpegAudioExtractionService(), new LocalPhraseRecognitionService()));
         MainWindow = _mainWindow;
         _companionWindow = new CompanionStatusWindow(
             _sessionState,

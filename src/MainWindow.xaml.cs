@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Threading;
 using Goaheadinator.Models;
 using Goaheadinator.Services;
+using Microsoft.Win32;
 
 namespace Goaheadinator;
 
@@ -9,16 +10,21 @@ public partial class MainWindow : Window
 {
     private readonly PresenterSessionState _sessionState;
     private readonly Action _toggleListening;
+    private readonly IRecordingAnalysisService _recordingAnalysisService;
     private readonly DispatcherTimer _refreshTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 
     /// <summary>
     /// InitializeComponent builds the window from its markup: the session summary and the buttons
     /// that start the program's jobs.
     /// </summary>
-    public MainWindow(PresenterSessionState sessionState, Action toggleListening)
+    public MainWindow(
+        PresenterSessionState sessionState,
+        Action toggleListening,
+        IRecordingAnalysisService recordingAnalysisService)
     {
         _sessionState = sessionState;
         _toggleListening = toggleListening;
+        _recordingAnalysisService = recordingAnalysisService;
 
         InitializeComponent();
 
@@ -59,5 +65,63 @@ public partial class MainWindow : Window
     private void ResetSessionButton_Click(object sender, RoutedEventArgs e)
     {
         _sessionState.ResetSession();
+    }
+
+    private async void AnalyzeRecordingButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (_sessionState.IsMonitoring)
+        {
+            _toggleListening();
+        }
+
+        var fileDialog = new OpenFileDialog
+        {
+            Title = "Analyze recording",
+            Filter = "Audio and video files|*.wav;*.mp3;*.m4a;*.aac;*.wma;*.flac;*.ogg;*.mp4;*.m4v;*.mov;*.mkv;*.avi;*.wmv;*.webm|All files|*.*"
+        };
+        if (fileDialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        var request = new RecordingAnalysisRequest(
+            fileDialog.FileName,
+            _sessionState.TrackedPhrases.Where(phrase => phrase.Enabled).Select(phrase => phrase.Text).ToArray(),
+            _sessionState.Settings.BaseConfidenceThreshold);
+        using var cancellation = new CancellationTokenSource();
+        var progressDialog = new RecordingAnalysisProgressDialog { Owner = this, Title = "Analyzing recording" };
+        progressDialog.CancellationRequested += (_, _) => cancellation.Cancel();
+        progressDialog.Show();
+        IsEnabled = false;
+
+        try
+        {
+            await foreach (var progress in _recordingAnalysisService.AnalyzeAsync(request, cancellation.Token))
+            {
+                progressDialog.UpdateProgress(progress);
+                if (progress.Percent >= 100)
+                {
+                    progressDialog.MarkCompleting();
+                }
+            }
+
+            if (_recordingAnalysisService.LastAnalysis is { } analysis)
+            {
+                _sessionState.LoadRecordingAnalysis(analysis);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancel just closes the dialog.
+        }
+        catch (RecordingAnalysisException ex)
+        {
+            ThemedMessageDialog.ShowMessage(this, "Recording analysis", ex.Message);
+        }
+        finally
+        {
+            IsEnabled = true;
+            progressDialog.Close();
+        }
     }
 }
