@@ -1,4 +1,5 @@
 using System.Windows;
+using Goaheadinator.Input;
 using Goaheadinator.Models;
 using Goaheadinator.Services;
 
@@ -11,6 +12,8 @@ public partial class App : Application
 {
     private readonly PresenterSessionState _sessionState = new();
     private readonly EcgBeepPlayer _beepPlayer = new();
+    private readonly SettingsStore _settingsStore = new(SettingsStore.DefaultPath);
+    private readonly DisplayService _displayService = new();
     private readonly GoAheadRecognitionService _recognitionService;
     private MainWindow _mainWindow = null!;
     private CompanionStatusWindow _companionWindow = null!;
@@ -18,6 +21,8 @@ public partial class App : Application
 
     public App()
     {
+        // The kept settings are loaded before anything reads them.
+        _settingsStore.Load(_sessionState);
         _recognitionService = new GoAheadRecognitionService(_sessionState);
     }
 
@@ -28,7 +33,8 @@ public partial class App : Application
         _mainWindow = new MainWindow(
             _sessionState,
             ToggleListening,
-            new RecordingAnalysisService(new FfmpegAudioExtractionService(), new LocalPhraseRecognitionService()));
+            new RecordingAnalysisService(new FfmpegAudioExtractionService(), new LocalPhraseRecognitionService()),
+            _displayService);
         MainWindow = _mainWindow;
         _companionWindow = new CompanionStatusWindow(
             _sessionState,
@@ -41,6 +47,18 @@ public partial class App : Application
         _recognitionService.PhraseDetected += RecognitionService_PhraseDetected;
         _recognitionService.RecognitionError += RecognitionService_RecognitionError;
         _mainWindow.StateChanged += MainWindow_StateChanged;
+        _sessionState.SettingsChanged += SessionState_SettingsChanged;
+        _sessionState.PhrasesChanged += (_, _) => _settingsStore.Save(_sessionState);
+        TouchSurfaceBehavior.AddGestureHandler(_mainWindow.SummaryArea, SummaryArea_Gesture);
+        ApplySettingsToMainWindow();
+
+        var touchSettings = _sessionState.Settings.TouchDisplay;
+        if (touchSettings.TouchModeEnabled &&
+            touchSettings.StartFullscreenOnTouchDisplay &&
+            _displayService.FindPreferredDisplay(touchSettings) is { } touchDisplay)
+        {
+            _displayService.MoveWindowToDisplay(_mainWindow, touchDisplay, fullscreen: true);
+        }
 
         _mainWindow.Show();
     }
@@ -61,6 +79,29 @@ public partial class App : Application
         else
         {
             _recognitionService.Start();
+        }
+    }
+
+    private void SessionState_SettingsChanged(object? sender, EventArgs e)
+    {
+        _settingsStore.Save(_sessionState);
+        ApplySettingsToMainWindow();
+    }
+
+    private void ApplySettingsToMainWindow()
+    {
+        _mainWindow.Topmost = _sessionState.Settings.AlwaysOnTop;
+        TouchSurfaceBehavior.SetIsEnabled(_mainWindow.SummaryArea, _sessionState.Settings.TouchDisplay.TouchModeEnabled);
+    }
+
+    /// <summary>
+    /// In touch mode a tap on the session summary starts or stops listening.
+    /// </summary>
+    private void SummaryArea_Gesture(object? sender, TouchGestureEventArgs e)
+    {
+        if (e.Kind == TouchGestureKind.Tap)
+        {
+            ToggleListening();
         }
     }
 

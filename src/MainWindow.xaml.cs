@@ -11,6 +11,7 @@ public partial class MainWindow : Window
     private readonly PresenterSessionState _sessionState;
     private readonly Action _toggleListening;
     private readonly IRecordingAnalysisService _recordingAnalysisService;
+    private readonly IDisplayService _displayService;
     private readonly DispatcherTimer _refreshTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 
     /// <summary>
@@ -20,11 +21,13 @@ public partial class MainWindow : Window
     public MainWindow(
         PresenterSessionState sessionState,
         Action toggleListening,
-        IRecordingAnalysisService recordingAnalysisService)
+        IRecordingAnalysisService recordingAnalysisService,
+        IDisplayService displayService)
     {
         _sessionState = sessionState;
         _toggleListening = toggleListening;
         _recordingAnalysisService = recordingAnalysisService;
+        _displayService = displayService;
 
         InitializeComponent();
 
@@ -65,6 +68,11 @@ public partial class MainWindow : Window
     private void ResetSessionButton_Click(object sender, RoutedEventArgs e)
     {
         _sessionState.ResetSession();
+    }
+
+    private void SettingsButton_Click(object sender, RoutedEventArgs e)
+    {
+        new SettingsDialog(_sessionState, _displayService) { Owner = this, Title = "Settings" }.ShowDialog();
     }
 
     private async void AnalyzeRecordingButton_Click(object sender, RoutedEventArgs e)
