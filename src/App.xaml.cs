@@ -34,7 +34,8 @@ public partial class App : Application
             _sessionState,
             ToggleListening,
             new RecordingAnalysisService(new FfmpegAudioExtractionService(), new LocalPhraseRecognitionService()),
-            _displayService);
+            _displayService,
+            new FeedbackService());
         MainWindow = _mainWindow;
         _companionWindow = new CompanionStatusWindow(
             _sessionState,

@@ -12,6 +12,7 @@ public partial class MainWindow : Window
     private readonly Action _toggleListening;
     private readonly IRecordingAnalysisService _recordingAnalysisService;
     private readonly IDisplayService _displayService;
+    private readonly FeedbackService _feedbackService;
     private readonly DispatcherTimer _refreshTimer = new() { Interval = TimeSpan.FromSeconds(1) };
 
     /// <summary>
@@ -22,14 +23,19 @@ public partial class MainWindow : Window
         PresenterSessionState sessionState,
         Action toggleListening,
         IRecordingAnalysisService recordingAnalysisService,
-        IDisplayService displayService)
+        IDisplayService displayService,
+        FeedbackService feedbackService)
     {
         _sessionState = sessionState;
         _toggleListening = toggleListening;
         _recordingAnalysisService = recordingAnalysisService;
         _displayService = displayService;
+        _feedbackService = feedbackService;
 
         InitializeComponent();
+
+        // A build without a feedback key cannot send, so its button stays off.
+        FeedbackButton.IsEnabled = _feedbackService.CanSendFeedback;
 
         _refreshTimer.Tick += (_, _) => RefreshSummary();
         // Queued on the UI thread, whichever thread changes the session.
@@ -73,6 +79,11 @@ public partial class MainWindow : Window
     private void SettingsButton_Click(object sender, RoutedEventArgs e)
     {
         new SettingsDialog(_sessionState, _displayService) { Owner = this, Title = "Settings" }.ShowDialog();
+    }
+
+    private void FeedbackButton_Click(object sender, RoutedEventArgs e)
+    {
+        new FeedbackDialog(_feedbackService) { Owner = this }.ShowDialog();
     }
 
     private async void AnalyzeRecordingButton_Click(object sender, RoutedEventArgs e)

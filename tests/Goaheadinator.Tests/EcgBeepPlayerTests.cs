@@ -3,7 +3,7 @@ using NAudio.Wave;
 
 namespace Goaheadinator.Tests;
 
-[Collection(TestSpeech.StandInDevices)]
+[Collection(TestSpeech.EnvironmentVariables)]
 public sealed class EcgBeepPlayerTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using Goaheadinator.Services;
 
 namespace Goaheadinator.Tests;
 
-[Collection(TestSpeech.StandInDevices)]
+[Collection(TestSpeech.EnvironmentVariables)]
 public sealed class GoAheadRecognitionServiceTests
 {
     [Fact]

@@ -3,13 +3,13 @@ using System.Diagnostics;
 namespace Goaheadinator.Tests;
 
 /// <summary>
-/// Makes test talks with flite and ffmpeg, and names the collection of the tests that set the
-/// stand-in devices' environment variables.
+/// Makes test talks with flite and ffmpeg, and names the collection of the tests that set
+/// environment variables, so they never overlap.
 /// </summary>
-[CollectionDefinition(StandInDevices)]
+[CollectionDefinition(EnvironmentVariables)]
 public sealed class TestSpeech
 {
-    public const string StandInDevices = "Stand-in devices";
+    public const string EnvironmentVariables = "Environment variables";
 
     /// <summary>
     /// Speaks the text with flite's clear voice and converts it with ffmpeg to a 16 kHz mono file
