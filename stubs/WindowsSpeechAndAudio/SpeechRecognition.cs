@@ -171,7 +171,8 @@ public sealed class SpeechRecognitionEngine : IDisposable
 
         if (audioStream is not null)
         {
-            new Thread(() => PumpAudio(audioStream, process.StandardInput.BaseStream)) { IsBackground = true }.Start();
+            var input = process.StandardInput.BaseStream;
+            new Thread(() => PumpAudio(audioStream, input)) { IsBackground = true }.Start();
         }
 
         Task.Run(() => ReadResults(process, spellings, keywordFile, () => lastLogLine));
@@ -191,13 +192,10 @@ public sealed class SpeechRecognitionEngine : IDisposable
     }
 
     /// <summary>
-    /// Never waits on the input stream: the pump thread ends by itself once its stream ends.
+    /// Never waits on the input stream: the pump thread ends by itself once its stream ends, and
+    /// the reader of the results releases the process.
     /// </summary>
-    public void Dispose()
-    {
-        RecognizeAsyncCancel();
-        _process?.Dispose();
-    }
+    public void Dispose() => RecognizeAsyncCancel();
 
     private void PumpAudio(Stream source, Stream input)
     {
@@ -278,6 +276,7 @@ public sealed class SpeechRecognitionEngine : IDisposable
         finally
         {
             File.Delete(keywordFile);
+            process.Dispose();
         }
 
         Raise(RecognizeCompleted, new RecognizeCompletedEventArgs(error, _cancelled));
