@@ -62,6 +62,7 @@ public partial class App : Application
         }
 
         _mainWindow.Show();
+        CheckForUpdate();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -69,6 +70,51 @@ public partial class App : Application
         _recognitionService.Dispose();
         _beepPlayer.Dispose();
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Offers a newer version, if the update service has one, and installs it on request.
+    /// </summary>
+    private async void CheckForUpdate()
+    {
+        AvailableUpdate? update;
+        try
+        {
+            update = await AppUpdateService.CheckForUpdateAsync();
+        }
+        catch
+        {
+            // Being offline is normal, so a failed check says nothing.
+            return;
+        }
+
+        if (update is null ||
+            !ThemedMessageDialog.Show(
+                _mainWindow,
+                "Update available",
+                $"Goaheadinator {update.Version} is available. You have version {AppUpdateService.DisplayVersion}.",
+                "Download",
+                "Later"))
+        {
+            return;
+        }
+
+        var progressDialog = new UpdateProgressDialog($"Downloading Goaheadinator {update.Version}...") { Owner = _mainWindow, Title = "Update" };
+        progressDialog.Show();
+        try
+        {
+            // Progress made here reports on the UI thread.
+            var installerPath = await AppUpdateService.DownloadAsync(update, new Progress<int>(progressDialog.SetProgress));
+            AppUpdateService.StartInstaller(installerPath);
+        }
+        catch (Exception ex)
+        {
+            progressDialog.Close();
+            ThemedMessageDialog.ShowMessage(_mainWindow, "Update", $"The update failed: {ex.Message}");
+            return;
+        }
+
+        Shutdown();
     }
 
     private void ToggleListening()

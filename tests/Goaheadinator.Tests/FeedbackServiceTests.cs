@@ -58,7 +58,7 @@ public sealed class FeedbackServiceTests
         return (result, received.Task.IsCompleted ? received.Task.Result : null);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
