@@ -47,6 +47,7 @@ public partial class App : Application
         _recognitionService.ListeningStateChanged += RecognitionService_ListeningStateChanged;
         _recognitionService.PhraseDetected += RecognitionService_PhraseDetected;
         _recognitionService.RecognitionError += RecognitionService_RecognitionError;
+        _recognitionService.AudioInputLevelChanged += RecognitionService_AudioInputLevelChanged;
         _mainWindow.StateChanged += MainWindow_StateChanged;
         _sessionState.SettingsChanged += SessionState_SettingsChanged;
         _sessionState.PhrasesChanged += (_, _) => _settingsStore.Save(_sessionState);
@@ -165,6 +166,7 @@ public partial class App : Application
             else
             {
                 _sessionState.StopMonitoring();
+                _mainWindow.MicrophoneLevel.Value = 0;
             }
         });
     }
@@ -184,6 +186,11 @@ public partial class App : Application
                 _beepPlayer.Play();
             }
         });
+    }
+
+    private void RecognitionService_AudioInputLevelChanged(object? sender, MicrophoneLevelChangedEventArgs e)
+    {
+        Dispatcher.BeginInvoke(() => _mainWindow.MicrophoneLevel.Value = e.Level);
     }
 
     private void RecognitionService_RecognitionError(object? sender, RecognitionErrorEventArgs e)

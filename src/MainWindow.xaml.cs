@@ -58,10 +58,16 @@ public partial class MainWindow : Window
             $"Duration: {FormatSpan(state.SessionDuration)}",
             $"Go-aheads: {state.GoAheadCount} ({state.GoAheadsPerMinute:0.0} per minute)",
             $"Fillers: {state.FillerCount} ({state.FillersPerMinute:0.0} per minute)",
+            $"Last detection intensity: {state.LastIntensity:0%}",
             $"Score: {state.GetSessionScore()} (fillers {state.GetOverallFillerRating()}, go-aheads {state.GetGoAheadRating()})",
             $"Clean streak: {FormatSpan(state.CurrentCleanStreak)} now, {FormatSpan(state.BestCleanStreak)} best, {FormatSpan(state.AverageCleanStreak)} average",
             $"Most common filler: {(mostCommonFiller is null ? "none" : $"{mostCommonFiller.Key} ({mostCommonFiller.Count()})")}",
             $"Top phrases: {(topPhrases.Length == 0 ? "none" : string.Join(", ", topPhrases))}");
+        if (state.IsMonitoring)
+        {
+            var lastMinute = state.GetDetectionsSince(DateTimeOffset.UtcNow - TimeSpan.FromMinutes(1));
+            SummaryText.Text += $"{Environment.NewLine}Detections in the last minute: {lastMinute.Count}";
+        }
     }
 
     private static string FormatSpan(TimeSpan span) => span.ToString(@"h\:mm\:ss");
