@@ -25,8 +25,9 @@ public static class AppUpdateService
     /// </summary>
     public static async Task<AvailableUpdate?> CheckForUpdateAsync()
     {
+        var serviceBaseUrl = FeedbackService.ResolveServiceBaseUrl(UpdateServiceUrlEnvironmentVariable, DefaultProductionServiceBaseUrl);
         using var client = new HttpClient();
-        using var response = await client.GetAsync($"{ResolveServiceBaseUrl()}/api/updates/latest");
+        using var response = await client.GetAsync($"{serviceBaseUrl}/api/updates/latest");
         if (response.StatusCode == HttpStatusCode.NoContent)
         {
             return null;
@@ -78,18 +79,6 @@ public static class AppUpdateService
     public static void StartInstaller(string installerPath)
     {
         Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = true });
-    }
-
-    private static string ResolveServiceBaseUrl()
-    {
-        var configuredUrl = Environment.GetEnvironmentVariable(UpdateServiceUrlEnvironmentVariable);
-        if (!string.IsNullOrWhiteSpace(configuredUrl))
-        {
-            // A trailing slash is removed so the request path does not contain a double slash.
-            return configuredUrl.TrimEnd('/');
-        }
-
-        return DefaultProductionServiceBaseUrl;
     }
 }
 

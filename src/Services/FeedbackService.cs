@@ -25,7 +25,7 @@ public sealed class FeedbackService
 
     public FeedbackService()
     {
-        _serviceBaseUrl = ResolveServiceBaseUrl();
+        _serviceBaseUrl = ResolveServiceBaseUrl(FeedbackServiceUrlEnvironmentVariable, DefaultProductionServiceBaseUrl);
         _apiKey = ResolveApiKey();
     }
 
@@ -141,16 +141,20 @@ public sealed class FeedbackService
         return string.Empty;
     }
 
-    private static string ResolveServiceBaseUrl()
+    /// <summary>
+    /// The service address set in the environment variable, else the production address; the
+    /// update service's address is found the same way.
+    /// </summary>
+    internal static string ResolveServiceBaseUrl(string environmentVariable, string productionUrl)
     {
-        var configuredUrl = Environment.GetEnvironmentVariable(FeedbackServiceUrlEnvironmentVariable);
+        var configuredUrl = Environment.GetEnvironmentVariable(environmentVariable);
         if (!string.IsNullOrWhiteSpace(configuredUrl))
         {
             // A trailing slash is removed so the request path does not contain a double slash.
             return configuredUrl.TrimEnd('/');
         }
 
-        return DefaultProductionServiceBaseUrl;
+        return productionUrl;
     }
 
     /// <summary>
