@@ -101,11 +101,19 @@ public partial class App : Application
         }
 
         var progressDialog = new UpdateProgressDialog($"Downloading Goaheadinator {update.Version}...") { Owner = _mainWindow, Title = "Update" };
+        var progressDialogClosed = false;
+        progressDialog.Closed += (_, _) => progressDialogClosed = true;
         progressDialog.Show();
         try
         {
             // Progress made here reports on the UI thread.
             var installerPath = await AppUpdateService.DownloadAsync(update, new Progress<int>(progressDialog.SetProgress));
+            if (progressDialogClosed)
+            {
+                // Closing the progress dialog declines the update, so the program keeps running.
+                return;
+            }
+
             AppUpdateService.StartInstaller(installerPath);
         }
         catch (Exception ex)
