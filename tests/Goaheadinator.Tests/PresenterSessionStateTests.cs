@@ -38,20 +38,22 @@ public sealed class PresenterSessionStateTests
             ("go ahead", DisfluencyCategory.GoAhead, 30),
             ("um", DisfluencyCategory.Filler, 10),
             ("let's go ahead", DisfluencyCategory.HabitPhrase, 50),
-            ("Um", DisfluencyCategory.Filler, 40));
+            ("Um", DisfluencyCategory.Filler, 40),
+            ("well", DisfluencyCategory.Filler, 20));
 
         Assert.Equal(SessionSource.Recording, state.Source);
         Assert.Equal("talk.mp4", state.SourceFileName);
         Assert.Equal(2, state.GoAheadCount);
-        Assert.Equal(2, state.FillerCount);
+        Assert.Equal(3, state.FillerCount);
         Assert.Equal(
-            ["um", "go ahead", "um", "let's go ahead"],
+            ["um", "well", "go ahead", "um", "let's go ahead"],
             state.Detections.Select(detection => detection.PhraseText));
         Assert.Equal(
-            [10d, 30d, 40d, 50d],
+            [10d, 20d, 30d, 40d, 50d],
             state.Detections.Select(detection => (detection.Timestamp - state.SessionStartedAt).TotalSeconds));
-        // The unmatched phrase is used for its detection only.
-        Assert.DoesNotContain(state.TrackedPhrases, phrase => phrase.Id == "let's go ahead");
+        // The unmatched phrases are used for their detections only.
+        Assert.DoesNotContain(state.TrackedPhrases, phrase => phrase.Id is "let's go ahead" or "well");
+        Assert.Equal(PhraseCategory.Disfluency, state.Detections[1].Category);
         Assert.Equal(PhraseCategory.HabitPhrase, state.Detections[^1].Category);
     }
 
