@@ -105,9 +105,11 @@ public sealed class TouchInteractionService
         var start = _startPositions.GetValueOrDefault(e.TouchDevice.Id, point.Position);
         LastPosition = point.Position;
         _longPressTimer.Stop();
-        _surface.ReleaseTouchCapture(e.TouchDevice);
         _startPositions.Remove(e.TouchDevice.Id);
         _lastPositions.Remove(e.TouchDevice.Id);
+        // Released after the touch is forgotten, so the lost-capture event that the release raises
+        // does not cancel this gesture.
+        _surface.ReleaseTouchCapture(e.TouchDevice);
 
         // A drag wins over a tap; a release that moved past TapMaxMovement without dragging raises
         // nothing.
@@ -126,12 +128,17 @@ public sealed class TouchInteractionService
 
     public void HandleLostTouchCapture(object? sender, TouchEventArgs e)
     {
+        // A touch that HandleTouchUp has already ended is no longer tracked.
+        if (!_lastPositions.ContainsKey(e.TouchDevice.Id))
+        {
+            return;
+        }
+
         _longPressTimer.Stop();
         _startPositions.Remove(e.TouchDevice.Id);
         _lastPositions.Remove(e.TouchDevice.Id);
         _isDragging = false;
-        // Raised even for an id that was never tracked, and any active drag is dropped without
-        // DragCompleted.
+        // Any active drag is dropped without DragCompleted.
         RaiseGesture(TouchGestureKind.Canceled, LastPosition);
     }
 
