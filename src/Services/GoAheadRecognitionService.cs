@@ -120,6 +120,8 @@ public sealed class GoAheadRecognitionService : IDisposable
         engine.AudioLevelUpdated += OnAudioLevelUpdated;
         engine.SpeechRecognized += OnSpeechRecognized;
         engine.RecognizeCompleted += OnRecognizeCompleted;
+        // Stored before anything below can throw, so Start's teardown disposes a partly built engine.
+        _recognitionEngine = engine;
 
         // The grammar is loaded before input is attached. If no phrase is enabled, this throws
         // InvalidOperationException, which Start treats as recoverable.
@@ -129,8 +131,6 @@ public sealed class GoAheadRecognitionService : IDisposable
         _microphoneInput = new SharedMicrophoneInput(_activeMicrophoneDeviceName);
         _microphoneInput.AudioLevelChanged += OnMicrophoneInputLevelChanged;
         engine.SetInputToAudioStream(_microphoneInput.Stream, _microphoneInput.SpeechFormat);
-
-        _recognitionEngine = engine;
         return engine;
     }
 
