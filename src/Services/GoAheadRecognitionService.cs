@@ -234,8 +234,8 @@ public sealed class GoAheadRecognitionService : IDisposable
             return;
         }
 
-        IsListening = false;
-        ListeningStateChanged?.Invoke(this, EventArgs.Empty);
+        // The engine and microphone are released as on Stop, so the next Start builds them again.
+        StopAndDisposeEngine();
         NotifyRecognitionError(e.Error);
     }
 
