@@ -159,7 +159,7 @@ public sealed class LocalPhraseRecognitionService : ILocalPhraseRecognitionServi
             var duration = result.Audio?.Duration ?? TimeSpan.FromSeconds(1);
             // The next fallback is placed at least 800 ms after this hit. For example, a hit at
             // 3.0 s lasting 0.5 s gives a fallback of 3.8 s.
-            fallbackTimestamp = timestamp + Max(duration, TimeSpan.FromMilliseconds(800));
+            fallbackTimestamp = timestamp + Max(duration, DuplicateWindow);
             var normalizedPhrase = TrackedPhrase.Normalize(phrase);
 
             if (lastDetectionByPhrase.TryGetValue(normalizedPhrase, out var lastTimestamp) &&
